@@ -17,6 +17,7 @@ namespace DotnetSDKDemo
         public static string vat_rate;
         public static string payment_type;
         public static string amount;
+        public static string API_BASE = Environment.GetEnvironmentVariable("KASSENSICHV_API") ?? "https://kassensichv-middleware.fiskaly.com/api/v2";
         public static void Main(string[] args)
         {
             // The loop body always reads args[0], so only the first argument is used as the
@@ -28,7 +29,7 @@ namespace DotnetSDKDemo
             // Beleg_DE.txt holds seven ';'-terminated fields and then the amount, for example
             // "key;secret;tss;client;tx;19;CASH;12.50". A missing ';' makes IndexOf return -1 and
             // Substring throws.
-            string file_content = File.ReadAllText(path + "\\Beleg_DE.txt");
+            string file_content = File.ReadAllText(Path.Combine(path, "Beleg_DE.txt"));
             int searchStrIndex = file_content.IndexOf(";");
             API_KEY = file_content.Substring(0, searchStrIndex);
             // The remainder length skips the separator: for "abc;def" the index is 3, so rest = 7
@@ -43,7 +44,7 @@ namespace DotnetSDKDemo
 
             // Only the first two fields are consumed before signing in; the remaining fields are
             // parsed after the token is obtained.
-            var client = new RestClient("https://kassensichv-middleware.fiskaly.com/api/v2/auth");
+            var client = new RestClient(API_BASE + "/auth");
 
             client.Timeout = -1;
             var request = new RestRequest(Method.POST);
@@ -118,7 +119,7 @@ namespace DotnetSDKDemo
         {
                 // Revision 1 moves the transaction to ACTIVE; FinishTransaction must follow with
                 // revision 2 on the same TX_ID.
-                var client = new RestClient("https://kassensichv-middleware.fiskaly.com/api/v2/tss/" + TSS_ID + "/tx/" + TX_ID + "?tx_revision=1");
+                var client = new RestClient(API_BASE + "/tss/" + TSS_ID + "/tx/" + TX_ID + "?tx_revision=1");
                 var request = new RestRequest(Method.PUT);
                 request.AddHeader("Content-Type", "application/json");
 
@@ -136,7 +137,7 @@ namespace DotnetSDKDemo
 
         public static void FinishTransaction(string bearer)
         {
-            var client = new RestClient("https://kassensichv-middleware.fiskaly.com/api/v2/tss/" + TSS_ID + "/tx/" + TX_ID + "?tx_revision=2");
+            var client = new RestClient(API_BASE + "/tss/" + TSS_ID + "/tx/" + TX_ID + "?tx_revision=2");
             var request = new RestRequest(Method.PUT);
             request.AddHeader("Content-Type", "application/json");
             request.AddHeader("Authorization", "Bearer " + bearer);
@@ -184,7 +185,7 @@ namespace DotnetSDKDemo
                     "\"qr_code_data\";\"" + response_obj.qr_code_data + "\"";
             // The file is overwritten on each run and lands in the same folder the input was read
             // from.
-            File.WriteAllText(path + "\\KassensichV.txt", require_PDF);
+            File.WriteAllText(Path.Combine(path, "KassensichV.txt"), require_PDF);
         }
 
         /// <summary>
