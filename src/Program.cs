@@ -59,8 +59,9 @@ namespace DotnetSDKDemo
             request.AddParameter("application/json", body, ParameterType.RequestBody);
             IRestResponse response = client.Execute(request);
 
-            // The token is read without checking the status code; a failed sign-in gives a null or
-            // empty token, or a null A that throws here.
+            // A failed sign-in (an HTTP error or no answer) stops the run before any transaction.
+            if (!response.IsSuccessful)
+                throw new Exception("Signing in failed: " + response.StatusCode + " " + response.Content, response.ErrorException);
             a_token A = JsonConvert.DeserializeObject<a_token>(response.Content);
             string auth_token = A.access_token;
 
@@ -89,29 +90,29 @@ namespace DotnetSDKDemo
             rest = file_content.Length - searchStrIndex - 1;
             file_content = file_content.Substring(searchStrIndex + 1, rest);
 
-            // Everything after the seventh ';' is the amount; only CRLF is stripped, so other
-            // whitespace or a trailing ';' ends up in the JSON body unchanged.
-            amount = file_content.Replace("\r\n", string.Empty);
+            // Everything after the seventh ';' is the amount; CRLF and surrounding whitespace are
+            // stripped, while a trailing ';' ends up in the JSON body unchanged.
+            amount = file_content.Replace("\r\n", string.Empty).Trim();
 
-            // If starting fails the program returns before finishing, so no receipt file is
+            // If starting fails the program throws before finishing, so no receipt file is
             // written.
             try
             {
                 Demo.StartTransaction(auth_token);
             }
-            catch
+            catch (Exception e)
             {
-                return;
+                throw new Exception("Starting the transaction failed: " + e.Message, e);
             }
 
-            // Failures while finishing are swallowed, so a missing KassensichV.txt is the only
-            // sign of an error.
+            // Failures while finishing stop the program with an error.
             try
             {
                 Demo.FinishTransaction(auth_token);
             }
-            catch
+            catch (Exception e)
             {
+                throw new Exception("Finishing the transaction failed: " + e.Message, e);
             }
         }
 
@@ -130,9 +131,11 @@ namespace DotnetSDKDemo
 @"}";
 
                 request.AddParameter("application/json", body, ParameterType.RequestBody);
-                // The response is not inspected, so an HTTP error here does not throw and the
-                // caller still proceeds to FinishTransaction.
+                // An HTTP error or no answer throws, so the caller does not proceed to
+                // FinishTransaction.
                 IRestResponse response = client.Execute(request);
+                if (!response.IsSuccessful)
+                    throw new Exception(response.StatusCode + " " + response.Content, response.ErrorException);
         }
 
         public static void FinishTransaction(string bearer)

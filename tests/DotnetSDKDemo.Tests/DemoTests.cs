@@ -27,10 +27,16 @@ namespace DotnetSDKDemo.Tests
 
     public class DemoTests : IClassFixture<ServiceFixture>
     {
-        static string Run(string line)
+        static string Folder(string line)
         {
             string folder = Directory.CreateTempSubdirectory().FullName;
             File.WriteAllText(Path.Combine(folder, "Beleg_DE.txt"), line);
+            return folder;
+        }
+
+        static string Run(string line)
+        {
+            string folder = Folder(line);
             Demo.Main(new[] { folder });
             return Path.Combine(folder, "KassensichV.txt");
         }
@@ -58,9 +64,14 @@ namespace DotnetSDKDemo.Tests
         }
 
         [Fact]
-        public void WrongSecretWritesNoReceipt()
+        public void FailuresStopWithAnError()
         {
-            Assert.False(File.Exists(Run("demo-key;wrong;tss-secret;client-1;tx-1;19;CASH;12.50")));
+            string wrongSecret = Folder("demo-key;wrong;tss-fail;client-1;tx-1;19;CASH;12.50");
+            Assert.Throws<Exception>(() => Demo.Main(new[] { wrongSecret }));
+            Assert.False(File.Exists(Path.Combine(wrongSecret, "KassensichV.txt")));
+            string unwritable = Folder("demo-key;demo-secret;tss-fail;client-1;tx-2;19;CASH;12.50");
+            Directory.CreateDirectory(Path.Combine(unwritable, "KassensichV.txt"));
+            Assert.Throws<Exception>(() => Demo.Main(new[] { unwritable }));
         }
 
         [Fact]
