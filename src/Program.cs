@@ -7,7 +7,7 @@ namespace DotnetSDKDemo
 {
     public class Demo
     {
-        public static string path = "C:"+ "\\" +"Phileas";
+        public static string path = "C:\\Phileas";
         public static string API_KEY;
         public static string API_SECRET;
         public static string TSS_ID;
